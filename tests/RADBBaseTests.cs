@@ -39,10 +39,10 @@ public class RADBBaseTests
 	public void ConnectAndDisconnect()
 	{
 		RADBBase db = new RADBBase { SqlServerName = Server, SqlDatabaseName = "connect", SqlUserName = "sa", SqlUserPass = "secret" };
-		Assert.True(db.OpenSqlConnection(), db.GetErrorMsg);
+		Assert.True(db.OpenSqlConnection());
 		Assert.Equal(ConnectionState.Open, db.GetConnection.State);
 		Assert.True(db.CloseConnection());
-		Assert.True(db.OpenSqlConnection(), db.GetErrorMsg);
+		Assert.True(db.OpenSqlConnection());
 		SqlConnection con = db.GetConnection;
 		db.Dispose();
 		Assert.Equal(ConnectionState.Closed, con.State);
@@ -57,22 +57,18 @@ public class RADBBaseTests
 	{
 		SqlConnection con = new SqlConnection("Data Source=" + Server + ";Initial Catalog=caller;User ID=sa;Password=secret");
 		con.Open();
-		RADBBase db = new RADBBase { SetConnection = con };
+		RADBBase db = new RADBBase(Server, "caller", "sa", "secret") { SetConnection = con };
 		Assert.Same(con, db.GetConnection);
 		int nCount = 0;
 		Items(db);
-		Assert.True(db.ExecuteScalarNumRec("SELECT COUNT(*) FROM items", ref nCount), db.GetErrorMsg);
+		Assert.True(db.ExecuteScalarNumRec("SELECT COUNT(*) FROM items", ref nCount));
 		Assert.Equal(3, nCount);
 		Assert.False(db.CloseConnection());
 		Assert.StartsWith("1029 - ", db.GetErrorMsg);
 		Assert.Equal(ConnectionState.Open, con.State);
 
-		db.SqlServerName = Server;
-		db.SqlDatabaseName = "caller";
-		db.SqlUserName = "sa";
-		db.SqlUserPass = "secret";
-		Assert.True(db.OpenSqlConnection(), db.GetErrorMsg);
-		Assert.True(db.CloseConnection(), db.GetErrorMsg);
+		Assert.True(db.OpenSqlConnection());
+		Assert.True(db.CloseConnection());
 	}
 
 	[Fact]
@@ -81,14 +77,14 @@ public class RADBBaseTests
 		RADBBase db = Items(Open("load"));
 		DataSet ds = new DataSet();
 		SqlDataAdapter ad = new SqlDataAdapter();
-		Assert.True(db.OpenTable("items", "SELECT * FROM items", ref ds), db.GetErrorMsg);
+		Assert.True(db.OpenTable("items", "SELECT * FROM items", ref ds));
 		Assert.Equal(3, ds.Tables["items"].Rows.Count);
 		Assert.Equal("id", Assert.Single(ds.Tables["items"].PrimaryKey).ColumnName);
-		Assert.True(db.OpenTable("items", "SELECT * FROM items WHERE id > (SELECT MIN(id) FROM items)", ref ds, ref ad), db.GetErrorMsg);
+		Assert.True(db.OpenTable("items", "SELECT * FROM items WHERE id > (SELECT MIN(id) FROM items)", ref ds, ref ad));
 		Assert.Equal(2, ds.Tables["items"].Rows.Count);
 		Assert.Single(ds.Tables["items"].PrimaryKey);
 
-		Assert.True(db.OpenTableWithMissKey("plain", "SELECT * FROM items", ref ds), db.GetErrorMsg);
+		Assert.True(db.OpenTableWithMissKey("plain", "SELECT * FROM items", ref ds));
 		Assert.Equal(3, ds.Tables["plain"].Rows.Count);
 		Assert.Empty(ds.Tables["plain"].PrimaryKey);
 
@@ -103,16 +99,16 @@ public class RADBBaseTests
 		RADBBase db = Items(Open("append"));
 		DataSet ds = new DataSet();
 		SqlDataAdapter ad = new SqlDataAdapter();
-		Assert.True(db.OpenTable("items", "SELECT * FROM items", ref ds), db.GetErrorMsg);
-		Assert.True(db.ExecuteNonQuery("DELETE FROM items WHERE id = (SELECT MIN(id) FROM items)"), db.GetErrorMsg);
-		Assert.True(db.ExecuteNonQuery("UPDATE items SET qty = qty * 2"), db.GetErrorMsg);
+		Assert.True(db.OpenTable("items", "SELECT * FROM items", ref ds));
+		Assert.True(db.ExecuteNonQuery("DELETE FROM items WHERE id = (SELECT MIN(id) FROM items)"));
+		Assert.True(db.ExecuteNonQuery("UPDATE items SET qty = qty * 2"));
 		Add(db, 4, "item4", 40, 6.0, DateTime.Today);
-		Assert.True(db.OpenTableAppend("items", "SELECT * FROM items", ref ds), db.GetErrorMsg);
+		Assert.True(db.OpenTableAppend("items", "SELECT * FROM items", ref ds));
 		DataTable t = ds.Tables["items"];
 		Assert.Equal(new[] { 10, 40, 60, 40 }, new[] { 1, 2, 3, 4 }.Select(id => (int)t.Rows.Find(id)["qty"]));
 
-		Assert.True(db.ExecuteNonQuery("UPDATE items SET qty = qty * 2"), db.GetErrorMsg);
-		Assert.True(db.OpenTableAppend("items", "SELECT * FROM items", ref ds, ref ad), db.GetErrorMsg);
+		Assert.True(db.ExecuteNonQuery("UPDATE items SET qty = qty * 2"));
+		Assert.True(db.OpenTableAppend("items", "SELECT * FROM items", ref ds, ref ad));
 		Assert.Equal(new[] { 10, 80, 120, 80 }, new[] { 1, 2, 3, 4 }.Select(id => (int)t.Rows.Find(id)["qty"]));
 	}
 
@@ -122,15 +118,15 @@ public class RADBBaseTests
 		RADBBase db = Items(Open("save"));
 		DataSet ds = new DataSet();
 		SqlDataAdapter ad = new SqlDataAdapter();
-		Assert.True(db.OpenTable("items", "SELECT * FROM items", ref ds, ref ad), db.GetErrorMsg);
+		Assert.True(db.OpenTable("items", "SELECT * FROM items", ref ds, ref ad));
 		new SqlCommandBuilder(ad);
 		DataTable t = ds.Tables["items"];
 		t.Rows.Find(1)["name"] = "changed";
 		t.Rows.Find(2).Delete();
 		t.Rows.Add(4, "added", 40, 6.0, DateTime.Today);
-		Assert.True(db.UpdateTable("items", ref ad, ref ds), db.GetErrorMsg);
+		Assert.True(db.UpdateTable("items", ref ad, ref ds));
 		DataSet fresh = new DataSet();
-		Assert.True(db.OpenTable("items", "SELECT * FROM items ORDER BY id", ref fresh), db.GetErrorMsg);
+		Assert.True(db.OpenTable("items", "SELECT * FROM items ORDER BY id", ref fresh));
 		Assert.Equal(new[] { "changed", " item3 ", "added" }, fresh.Tables["items"].Rows.Cast<DataRow>().Select(r => (string)r["name"]));
 
 		Add(db, 5, "taken", 50, 7.5, DateTime.Today);
@@ -144,10 +140,10 @@ public class RADBBaseTests
 	{
 		RADBBase db = Items(Open("statements"));
 		int nCount = 0;
-		Assert.True(db.ExecuteNonQuery("UPDATE items SET qty = qty * 2"), db.GetErrorMsg);
-		Assert.True(db.ExecuteNonQueryNumRec("UPDATE items SET qty = qty + 1", ref nCount), db.GetErrorMsg);
+		Assert.True(db.ExecuteNonQuery("UPDATE items SET qty = qty * 2"));
+		Assert.True(db.ExecuteNonQueryNumRec("UPDATE items SET qty = qty + 1", ref nCount));
 		Assert.Equal(3, nCount);
-		Assert.True(db.ExecuteScalarNumRec("SELECT SUM(qty) FROM items", ref nCount), db.GetErrorMsg);
+		Assert.True(db.ExecuteScalarNumRec("SELECT SUM(qty) FROM items", ref nCount));
 		Assert.Equal(123, nCount);
 		Assert.False(db.ExecuteNonQuery("DELETE FROM nowhere"));
 		Assert.StartsWith("1004 - ", db.GetErrorMsg);
@@ -159,13 +155,13 @@ public class RADBBaseTests
 		RADBBase db = Items(Open("scalar"));
 		int nCount = 0;
 		double dSum = -1;
-		Assert.True(db.ExecuteScalarNumRec("SELECT COUNT(*) FROM items", ref nCount), db.GetErrorMsg);
+		Assert.True(db.ExecuteScalarNumRec("SELECT COUNT(*) FROM items", ref nCount));
 		Assert.Equal(3, nCount);
-		Assert.True(db.ExecuteScalar("SELECT SUM(price) FROM items", ref dSum), db.GetErrorMsg);
+		Assert.True(db.ExecuteScalar("SELECT SUM(price) FROM items", ref dSum));
 		Assert.Equal(9.0, dSum);
-		Assert.True(db.ExecuteScalar("SELECT SUM(qty) FROM items", ref dSum), db.GetErrorMsg);
+		Assert.True(db.ExecuteScalar("SELECT SUM(qty) FROM items", ref dSum));
 		Assert.Equal(60.0, dSum);
-		Assert.True(db.ExecuteScalar("SELECT SUM(price) FROM items WHERE name IS NULL", ref dSum), db.GetErrorMsg);
+		Assert.True(db.ExecuteScalar("SELECT SUM(price) FROM items WHERE name IS NULL", ref dSum));
 		Assert.Equal(0, dSum);
 	}
 
@@ -174,11 +170,11 @@ public class RADBBaseTests
 	{
 		RADBBase db = Items(Open("checks"));
 		bool bExist = false;
-		Assert.True(db.ChkPrimary("SELECT COUNT(*) FROM items WHERE name IS NULL"), db.GetErrorMsg);
+		Assert.True(db.ChkPrimary("SELECT COUNT(*) FROM items WHERE name IS NULL"));
 		Assert.False(db.ChkPrimary("SELECT COUNT(*) FROM items"));
-		Assert.True(db.RecordExist("SELECT id FROM items", ref bExist), db.GetErrorMsg);
+		Assert.True(db.RecordExist("SELECT id FROM items", ref bExist));
 		Assert.True(bExist);
-		Assert.True(db.RecordExist("SELECT id FROM items WHERE name IS NULL", ref bExist), db.GetErrorMsg);
+		Assert.True(db.RecordExist("SELECT id FROM items WHERE name IS NULL", ref bExist));
 		Assert.False(bExist);
 	}
 
@@ -190,19 +186,19 @@ public class RADBBaseTests
 		Assert.False(db.RollbackTrans());
 		Assert.StartsWith("1026 - ", db.GetErrorMsg);
 
-		Assert.True(db.BeginTrans(), db.GetErrorMsg);
+		Assert.True(db.BeginTrans());
 		Assert.NotNull(db.GetTransaction);
-		Assert.True(db.ExecuteNonQuery("DELETE FROM items"), db.GetErrorMsg);
-		Assert.True(db.ExecuteScalarNumRec("SELECT COUNT(*) FROM items", ref nCount), db.GetErrorMsg);
+		Assert.True(db.ExecuteNonQuery("DELETE FROM items"));
+		Assert.True(db.ExecuteScalarNumRec("SELECT COUNT(*) FROM items", ref nCount));
 		Assert.Equal(0, nCount);
-		Assert.True(db.RollbackTrans(), db.GetErrorMsg);
-		Assert.True(db.ExecuteScalarNumRec("SELECT COUNT(*) FROM items", ref nCount), db.GetErrorMsg);
+		Assert.True(db.RollbackTrans());
+		Assert.True(db.ExecuteScalarNumRec("SELECT COUNT(*) FROM items", ref nCount));
 		Assert.Equal(3, nCount);
 
-		Assert.True(db.BeginTrans(), db.GetErrorMsg);
-		Assert.True(db.ExecuteNonQuery("UPDATE items SET qty = qty * 2"), db.GetErrorMsg);
-		Assert.True(db.CommitTrans(), db.GetErrorMsg);
-		Assert.True(db.ExecuteScalarNumRec("SELECT SUM(qty) FROM items", ref nCount), db.GetErrorMsg);
+		Assert.True(db.BeginTrans());
+		Assert.True(db.ExecuteNonQuery("UPDATE items SET qty = qty * 2"));
+		Assert.True(db.CommitTrans());
+		Assert.True(db.ExecuteScalarNumRec("SELECT SUM(qty) FROM items", ref nCount));
 		Assert.Equal(120, nCount);
 	}
 
@@ -213,7 +209,7 @@ public class RADBBaseTests
 		int nCount = 0;
 		db.ChangeDatabaseName("second");
 		Items(db);
-		Assert.True(db.ExecuteScalarNumRec("SELECT COUNT(*) FROM items", ref nCount), db.GetErrorMsg);
+		Assert.True(db.ExecuteScalarNumRec("SELECT COUNT(*) FROM items", ref nCount));
 		Assert.Equal(3, nCount);
 		db.ChangeDatabaseName("first");
 		Assert.False(db.ExecuteScalarNumRec("SELECT COUNT(*) FROM items", ref nCount));
