@@ -105,7 +105,7 @@ namespace Stubs
 
 		bool Handle(byte type, byte[] d, BinaryWriter w)
 		{
-			int h = type == 18 || type == 16 ? 0 : BitConverter.ToInt32(d, 0); // ALL_HEADERS
+			int h = type == 1 || type == 3 || type == 14 ? BitConverter.ToInt32(d, 0) : 0; // ALL_HEADERS
 			switch (type)
 			{
 				case 18: // PRELOGIN: version, encryption not supported
@@ -172,7 +172,8 @@ namespace Stubs
 			if (lInTran)
 				Exec("ROLLBACK");
 			lInTran = false;
-			Open(sLoginDb);
+			if (sDb != sLoginDb)
+				Open(sLoginDb);
 		}
 
 		void Open(string name)
