@@ -178,7 +178,8 @@ namespace Stubs
 
 		void Open(string name)
 		{
-			db?.Dispose();
+			db?.Dispose(); // which also ends its transaction
+			lInTran = false;
 			db = new SqliteConnection("Pooling=False;Data Source=" + Path.Combine(sDir, name + ".db"));
 			db.Open();
 			sDb = name;
