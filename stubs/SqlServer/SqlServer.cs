@@ -84,9 +84,7 @@ namespace Stubs
 			catch (Exception) { }
 			finally
 			{
-				if (lInTran)
-					Exec("ROLLBACK");
-				db?.Dispose();
+				db?.Dispose(); // which also ends its transaction
 			}
 		}
 
