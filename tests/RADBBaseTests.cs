@@ -69,6 +69,9 @@ public class RADBBaseTests
 
 		Assert.True(db.OpenSqlConnection());
 		Assert.True(db.CloseConnection());
+		db.SetConnection = con;
+		db.Dispose();
+		Assert.Equal(ConnectionState.Open, con.State);
 	}
 
 	[Fact]
