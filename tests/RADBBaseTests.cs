@@ -6,7 +6,7 @@ using System.Linq;
 using SolvoRio.StdLib.DBBaseHelper;
 using Xunit;
 
-// One test a job of RADBBase, against the SQL Server stand-in started in this process.
+// Tests of RADBBase, against the SQL Server stand-in started in this process.
 public class RADBBaseTests
 {
 	static readonly string Server = "127.0.0.1," + Stubs.SqlServer.Start(0, Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()), "sa", "secret");

@@ -1,5 +1,5 @@
 // Stand-in for Microsoft SQL Server, which cannot be installed here; it is not the server.
-// It speaks the part of TDS 7.4 that System.Data.SqlClient sends for RADBBase's jobs and runs every
+// It speaks the part of TDS 7.4 that System.Data.SqlClient sends for RADBBase's calls and runs every
 // statement on SQLite, one file per database name in the data folder.
 // Start: dotnet run --project stubs/SqlServer -- <port> <data folder> <user> <password>
 using System;
